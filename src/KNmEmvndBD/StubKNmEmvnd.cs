@@ -1,0 +1,20 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace KNmEmvndBD
+{
+	[Guid("A788858D-ACF3-4E5B-9682-C24525C3FB12")]
+	[ComVisible (true)]
+	public interface IKNmEmvnd
+	{
+		void Set_Appserver (string valueA, string valueB);
+		int ProgramLogin (object p_data_in, out object p_data_out, out string p_txtError);
+		int Generic (object pDataIN, out object pDataOUT);
+		DateTime BuscarFechaServidor ();
+		void ActualizarSalidas (string pStCodProg);
+		void BuscarPathProgramaArreglo (object pArrPrograma, string pStParams, string pStTipUsua, string pStCodUsua, out object pDataOUT);
+		int GenerarRMT (object pDataIN);
+		void AsignaEmpresa (object pDataIN);
+		int EjecutarSQL (object pDataIN, out object pDataOUT, out string pStError);
+	}
+}
