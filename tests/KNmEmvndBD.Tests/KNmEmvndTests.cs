@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
@@ -56,6 +57,16 @@ namespace KNmEmvndBD.Tests {
                 Assert.Equal(1, kactus.EjecutarSQL(new object[] { "SELECT * FROM NO_EXISTE" }, out salida, out error));
                 Assert.Contains("no such table: NO_EXISTE", error);
             }
+        }
+
+        [Fact]
+        public void EjemploIngresaYEjecutaSql() {
+            StringWriter salida = new StringWriter();
+            Console.SetOut(salida);
+            Ejemplo.Ejemplo.Main(new[] { "localhost", Puerto, "ana", "clave", "CREATE TABLE EJEMPLO (A)", "INSERT INTO EJEMPLO VALUES (7)", "SELECT * FROM EJEMPLO" });
+            Assert.StartsWith("ProgramLogin: 0", salida.ToString());
+            Assert.Contains("SELECT * FROM EJEMPLO: 0 " + Environment.NewLine + "  7" + Environment.NewLine, salida.ToString());
+            Assert.Matches("AS_GetProviderNames: .*EJEMPLO", salida.ToString());
         }
 
         [Fact]
