@@ -8,6 +8,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.ServiceModel;
+using System.Threading;
 using KactusDiscovery;
 using KNmEmvndBD.ServiceReference;
 using Mono.Data.Sqlite;
@@ -25,7 +26,7 @@ namespace KactusServer {
         public static void Main(string[] args) {
             ServiceHost host = Host(args[0], args.Length > 1 ? double.Parse(args[1], CultureInfo.InvariantCulture) : 0);
             Console.WriteLine("Servidor Kactus escuchando en " + host.Description.Endpoints[0].Address);
-            System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
+            Thread.Sleep(Timeout.Infinite);
         }
 
         public static ServiceHost Host(string puerto, double inactividad) {
