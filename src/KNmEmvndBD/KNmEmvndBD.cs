@@ -73,18 +73,9 @@ namespace KNmEmvndBD {
                     return r;
                 }
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {
-                InicializaServer();
-                object re = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (re == null)
-                {
-                    return DBNull.Value;
-                }
-                else
-                {
-                    return re;
-                }
+                throw new COMException(ex.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -287,13 +278,13 @@ namespace KNmEmvndBD {
             {
                 p_data_out = 0;
                 p_txtError = ex.Message;
-                return 0;
+                return 1;
             }
             catch (TimeoutException ex)
             {
                 p_data_out = 0;
                 p_txtError = ex.Message;
-                return 0;
+                return 1;
             }
             catch (Exception ex)
             {
@@ -477,14 +468,9 @@ namespace KNmEmvndBD {
                 pDataOUT = result;
                 return rc;
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {
-                InicializaServer();
-                object[] pdatain = (object[])pDataIN;
-                object[] result;
-                Int32 rc = com.EjecutarSQL(pdatain, out result, out pStError);
-                pDataOUT = result;
-                return rc;
+                throw new COMException(ex.GetType().FullName + "  " + Message);
             }
             catch (Exception ex)
             {

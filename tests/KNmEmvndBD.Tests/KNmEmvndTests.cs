@@ -181,15 +181,18 @@ namespace KNmEmvndBD.Tests {
         public void SesionVencidaIngresaDeNuevoOAvisa() {
             using (KNmEmvnd kactus = Ingresa(PuertoVence)) {
                 Sql(kactus, "CREATE TABLE VENCE (ID)");
+                Sql(kactus, "INSERT INTO VENCE VALUES (1)");
             }
             object salida;
             string error;
-            Assert.Equal(0, Vencida("a").EjecutarSQL(new object[] { "SELECT COUNT(*) FROM VENCE" }, out salida, out error));
-            Assert.Equal(new object[] { new object[] { 0L } }, salida);
+            Assert.Equal(1, Vencida("f").ProgramLogin(new object[] { "f", "clave" }, out salida, out error));
+            Assert.NotEqual("", error);
 
+            // A timed-out write is not sent again: the server may have done it already.
+            Assert.Equal("System.TimeoutException  " + Inactividad, Assert.Throws<COMException>(() => Vencida("a").EjecutarSQL(new object[] { "INSERT INTO VENCE VALUES (2)" }, out salida, out error)).Message);
             int errores;
             object owner = null;
-            Assert.Equal(DBNull.Value, Vencida("b").AS_ApplyUpdates("VENCE", new object[] { new object[] { 1 } }, -1, out errores, ref owner));
+            Assert.Equal("System.TimeoutException" + Inactividad, Assert.Throws<COMException>(() => Vencida("b").AS_ApplyUpdates("VENCE", new object[] { new object[] { 3 } }, -1, out errores, ref owner)).Message);
             int leidos;
             object parametros = DBNull.Value;
             Assert.Equal(new object[] { new object[] { 1L } }, Vencida("c").AS_GetRecords("VENCE", -1, out leidos, 0, "", ref parametros, ref owner));
