@@ -29,10 +29,15 @@ namespace KactusServer {
             Thread.Sleep(Timeout.Infinite);
         }
 
+        // Seconds that a session of each host may stay idle; 0, no limit.
+        private static readonly Dictionary<ServiceHostBase, double> Inactividad = new Dictionary<ServiceHostBase, double>();
+
         public static ServiceHost Host(string puerto, double inactividad) {
             NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
-            binding.ReceiveTimeout = inactividad > 0 ? TimeSpan.FromSeconds(inactividad) : TimeSpan.MaxValue;
+            // Mono's listener can miss a connection that comes just as it starts to wait for one; it looks again after ReceiveTimeout.
+            binding.ReceiveTimeout = TimeSpan.FromSeconds(1);
             ServiceHost host = new ServiceHost(typeof(ServidorKactus));
+            Inactividad[host] = inactividad;
             host.AddServiceEndpoint(typeof(IKNmEmvndWCF), binding, ServiceWrapper<IKNmEmvndWCF>.Address("localhost", puerto));
             ServiceWrapper<IKNmEmvndWCF>.KnownTypes(host.Description.Endpoints[0].Contract);
             host.Open();
@@ -45,9 +50,10 @@ namespace KactusServer {
             return conexion;
         }
 
-        // Mono ignores the binding's ReceiveTimeout for idle sessions: the session ends here once idle for longer.
+        // Mono keeps an idle session open: the session ends here once idle for longer than its host allows.
         private void Sesion(bool login = true) {
-            if (DateTime.Now - Ultima > OperationContext.Current.Host.Description.Endpoints[0].Binding.ReceiveTimeout) {
+            double inactividad = Inactividad[OperationContext.Current.Host];
+            if (inactividad > 0 && (DateTime.Now - Ultima).TotalSeconds > inactividad) {
                 OperationContext.Current.Channel.Abort();
                 throw new TimeoutException("Sesión vencida");
             }

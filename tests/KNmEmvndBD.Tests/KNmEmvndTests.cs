@@ -9,12 +9,17 @@ using KNmEmvndBD;
 using Xunit;
 
 namespace KNmEmvndBD.Tests {
-    public class KNmEmvndTests {
+    public class KNmEmvndTests : IDisposable {
 
         private const string Inactividad = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
         private static readonly string Puerto = Abre(0);
         private static readonly string PuertoVence = Abre(0.3);
+
+        // Mono's listener drops a connection that comes while it closes another: each test leaves the server time to close its sessions.
+        public void Dispose() {
+            Thread.Sleep(200);
+        }
 
         private static string Abre(double inactividad) {
             TcpListener libre = new TcpListener(IPAddress.Loopback, 0);
@@ -179,7 +184,7 @@ namespace KNmEmvndBD.Tests {
 
         [Fact]
         public void SesionVencidaIngresaDeNuevoOAvisa() {
-            using (KNmEmvnd kactus = Ingresa(PuertoVence)) {
+            using (KNmEmvnd kactus = Ingresa(Puerto)) {
                 Sql(kactus, "CREATE TABLE VENCE (ID)");
                 Sql(kactus, "INSERT INTO VENCE VALUES (1)");
             }
