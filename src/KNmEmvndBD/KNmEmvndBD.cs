@@ -19,24 +19,24 @@ namespace KNmEmvndBD {
         private Object g_data_in;
         private Object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_servidor;
+        private string g_puerto;
 
         public KNmEmvnd() : base() {
 
         }
 
         private void InicializaServer() {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_servidor, g_puerto);
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1) {
                 throw new COMException(g_Txterror);
             }
         }
 
-        public void Set_Appserver(string valueA, string valueB) {
-            this.g_valueA = valueA;
-            this.g_valueB = valueB;
-            ServiceWrapper<IKNmEmvndWCF> service = new ServiceWrapper<IKNmEmvndWCF>(valueA, valueB);
+        public void Set_Appserver(string pStServidor, string pStPuerto) {
+            this.g_servidor = pStServidor;
+            this.g_puerto = pStPuerto;
+            ServiceWrapper<IKNmEmvndWCF> service = new ServiceWrapper<IKNmEmvndWCF>(pStServidor, pStPuerto);
             com = service.Channel;
         }
 

@@ -7,19 +7,19 @@ using System.ServiceModel;
 using System.ServiceModel.Description;
 
 namespace KactusDiscovery {
-    // Opens the channel to the Kactus application server: valueA is its host name, valueB its port.
+    // Opens the channel to the Kactus application server listening on host servidor, port puerto.
     public class ServiceWrapper<T> {
 
         public T Channel { get; private set; }
 
-        public ServiceWrapper(string valueA, string valueB) {
-            ChannelFactory<T> factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), Address(valueA, valueB));
+        public ServiceWrapper(string servidor, string puerto) {
+            ChannelFactory<T> factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), Address(servidor, puerto));
             KnownTypes(factory.Endpoint.Contract);
             Channel = factory.CreateChannel();
         }
 
-        public static string Address(string valueA, string valueB) {
-            return "net.tcp://" + valueA + ":" + valueB + "/" + typeof(T).Name;
+        public static string Address(string servidor, string puerto) {
+            return "net.tcp://" + servidor + ":" + puerto + "/" + typeof(T).Name;
         }
 
         // Mono drops an operation's [ServiceKnownType] types: each operation's serializer is given them here.
