@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
-using System.ServiceModel.Description;
 using KNmEmvndBD.ServiceReference;
 using KactusDiscovery;
 
@@ -330,8 +329,7 @@ namespace KNmEmvndBD {
 
         public DateTime BuscarFechaServidor() {
             try {
-                DateTime FechaRetorno = com.BuscarFechaServidor();
-                return FechaRetorno;
+                return com.BuscarFechaServidor();
             }
             catch (FaultException ex)
             {
@@ -402,9 +400,7 @@ namespace KNmEmvndBD {
         public Int32 GenerarRMT(Object pDataIN) {
             try {
                 object[] pdatain = (object[])pDataIN;
-                Int32 result;
-                result = com.GenerarRMT(pdatain);
-                return result;
+                return com.GenerarRMT(pdatain);
             }
             catch (FaultException ex)
             {
